@@ -72,8 +72,11 @@ namespace ConfigUpdateTool
                     Environment.Exit(ExitValue);
                 }
             }
-            comm.RestoreBackup(false);
-            Environment.Exit(4097);
+            if (result != 0)
+            {
+                comm.RestoreBackup(false);
+                Environment.Exit(4097);
+            }
             
 
             comm.GetLastVersion();
