@@ -109,8 +109,9 @@ namespace ConfigUpdateTool
         {
             return Step(4, () =>
             {
-                client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-                json = JObject.Parse(client.GetStringAsync(Setting("ServerUrl")).Result);
+                var request = new HttpRequestMessage(HttpMethod.Get, Setting("ServerUrl"));
+                request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
+                json = JObject.Parse(client.Send(request).EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result);
                 return 0;
             });
         }
