@@ -56,7 +56,7 @@ namespace ConfigUpdateTool
             }
             comm.WriteLog(string.Format("[WTUInfo]Got reference."));
 
-            bool checkToolNotification = false;
+            bool testMode = false;
 
             //[TestMode] Main Code
             //Start
@@ -83,10 +83,10 @@ namespace ConfigUpdateTool
 
             if (result == 0)
             {
-                checkToolNotification = comm.CheckTestMode();
+                testMode = comm.CheckTestMode();
             }
 
-            if (!checkToolNotification) 
+            if (!testMode) 
             {
                 if (result == 0)
                 {
@@ -147,7 +147,7 @@ namespace ConfigUpdateTool
 
             // In test mode the profile is installed even when an earlier step returned a nonzero
             // result.
-            if (result == 0 || checkToolNotification)
+            if (result == 0 || testMode)
             {
                 comm.installProfile(autoDiskClean, autoClickClose, ref updateResult);
             }
