@@ -27,7 +27,7 @@ namespace ConfigUpdateTool
                 result = comm.Init();
             }
 
-            comm.WriteLog(string.Format("init completed."));
+            comm.WriteLog("init completed.");
 
             string arg1 = "";
             string arg2 = "";
@@ -36,7 +36,7 @@ namespace ConfigUpdateTool
             // 4100.
             if (args.Length != 2)
             {
-                comm.WriteLog(string.Format("Number of args is not correct."));
+                comm.WriteLog("Number of args is not correct.");
                 Environment.Exit(4100);
             }
             else
@@ -54,7 +54,7 @@ namespace ConfigUpdateTool
             {
                 result = comm.GetReference();
             }
-            comm.WriteLog(string.Format("[WTUInfo]Got reference."));
+            comm.WriteLog("[WTUInfo]Got reference.");
 
             bool testMode = false;
 
